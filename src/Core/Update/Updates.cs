@@ -220,7 +220,7 @@ namespace PlaybookWizard.Core.Update
         {
             // The trailing backslash stops "C:\App" from also admitting "C:\AppOld\x" through the
             // prefix match.
-            string root = Path.GetFullPath(programDir).TrimEnd('\\') + "\\";
+            string root = Path.GetFullPath(programDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             string full = Path.GetFullPath(Path.Combine(root, f.Path));
             if (!full.StartsWith(root, StringComparison.OrdinalIgnoreCase)) throw new FormatException("outside the program folder: " + f.Path);
             return full;
