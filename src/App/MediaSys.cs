@@ -99,19 +99,19 @@ namespace PlaybookWizard.App
         // Copies a whole tree; the exit code is robocopy's (8 and above is a failure).
         public static IRunJob StartRobocopy(string from, string to)
         {
-            return new ToolJob(SystemTool("robocopy.exe"), Quote(from) + " " + Quote(to) + " /E /R:1 /W:1 /NP /NFL /NDL /NJH /NJS", null);
+            return new ProcJob(SystemTool("robocopy.exe"), Quote(from) + " " + Quote(to) + " /E /R:1 /W:1 /NP /NFL /NDL /NJH /NJS", null);
         }
 
         // Every third-party driver this PC uses, as .inf folders; pnputil's reply goes to errFile.
         public static IRunJob StartDriverExport(string dest, string errFile)
         {
-            return new ToolJob(SystemTool("pnputil.exe"), "/export-driver * " + Quote(dest), errFile);
+            return new ProcJob(SystemTool("pnputil.exe"), "/export-driver * " + Quote(dest), errFile);
         }
 
         // mkisofs prints its "xx.xx% done" lines to stderr; they go to logFile as they come.
         public static IRunJob StartMkisofs(string exe, string args, string logFile)
         {
-            return new ToolJob(exe, args, logFile);
+            return new ProcJob(exe, args, logFile);
         }
 
         // One prefetch download. A failure throws, and no half file is left under the real name.
@@ -230,63 +230,6 @@ namespace PlaybookWizard.App
                 p.WaitForExit();
                 output = std + err.Result;
                 return p.ExitCode;
-            }
-        }
-
-        // A started tool. With a log file its output is written there line by line, shared for
-        // reading, so a timer can follow it while it runs.
-        sealed class ToolJob : IRunJob
-        {
-            readonly Process _p;
-            readonly object _lock = new object();
-            StreamWriter _log;
-
-            public ToolJob(string exe, string args, string logFile)
-            {
-                var si = new ProcessStartInfo(exe, args) { UseShellExecute = false, CreateNoWindow = true };
-                if (logFile != null)
-                {
-                    Directory.CreateDirectory(Path.GetDirectoryName(logFile));
-                    _log = new StreamWriter(new FileStream(logFile, FileMode.Create, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete)) { AutoFlush = true };
-                    si.RedirectStandardOutput = true;
-                    si.RedirectStandardError = true;
-                }
-                _p = new Process { StartInfo = si };
-                _p.OutputDataReceived += Write;
-                _p.ErrorDataReceived += Write;
-                try { _p.Start(); }
-                catch { CloseLog(); throw; }
-                if (logFile != null) { _p.BeginOutputReadLine(); _p.BeginErrorReadLine(); }
-            }
-
-            void Write(object sender, DataReceivedEventArgs e)
-            {
-                lock (_lock) if (_log != null && e.Data != null) _log.WriteLine(e.Data);
-            }
-
-            void CloseLog()
-            {
-                lock (_lock) { if (_log != null) _log.Dispose(); _log = null; }
-            }
-
-            public bool HasExited
-            {
-                get
-                {
-                    if (!_p.HasExited) return false;
-                    // The last lines may still be in the pipe; the log is complete once they are
-                    // read, and then the caller can read its tail.
-                    if (_log != null) { _p.WaitForExit(); CloseLog(); }
-                    return true;
-                }
-            }
-
-            public int ExitCode { get { return _p.ExitCode; } }
-
-            public void Kill()
-            {
-                _p.Kill();
-                CloseLog();
             }
         }
     }

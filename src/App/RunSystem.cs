@@ -242,6 +242,7 @@ namespace PlaybookWizard.App
             var si = new ProcessStartInfo(exe, args) { UseShellExecute = false, CreateNoWindow = true };
             if (outFile != null)
             {
+                Directory.CreateDirectory(Path.GetDirectoryName(outFile));
                 _out = new StreamWriter(new FileStream(outFile, FileMode.Create, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete)) { AutoFlush = true };
                 si.RedirectStandardOutput = true;
                 si.RedirectStandardError = true;
@@ -277,7 +278,7 @@ namespace PlaybookWizard.App
 
         public int ExitCode { get { return _p.ExitCode; } }
 
-        public void Kill() { _p.Kill(); }
+        public void Kill() { _p.Kill(); Close(); }
     }
 
     // A direct download, on its own thread: download (capped), check the signature, then run the
